@@ -1,0 +1,18 @@
+using System.Security.Cryptography;
+using System.Text;
+
+namespace BrariVia
+{
+    public class SignClass
+    {
+        public static string SignHMACSHA1Fomate(string signStr, string key)
+        {
+
+            Encoding encoding = Encoding.GetEncoding("UTF-8");
+            HMACSHA1 hmacsha1 = new HMACSHA1(encoding.GetBytes(key));
+            byte[] hashValue = hmacsha1.ComputeHash(encoding.GetBytes(signStr));
+            string signature = System.BitConverter.ToString(hashValue).Replace("-", "").ToLower();
+            return signature;
+        }
+    }
+}
