@@ -115,8 +115,8 @@ namespace BrariVia
             }
             else
             {
-                res.ErrorMsg = retEntity.msg;
                 GetReturnError(ref res);
+                res.ErrorMsg = retEntity.msg;
             }
         }
         #region PDF操作通用方法
