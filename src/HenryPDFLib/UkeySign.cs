@@ -57,7 +57,7 @@ namespace HenryPDFLib
                 string[] certState = api.GGZY_GetSignCert().Split('@');
                 if (signState[0] != "0" || certState[0] != "0")
                 {
-                    errorStr = signState[1];
+                    errorStr = signState[0] != "0" ? signState[1] : certState[1];
                     return false;
                 }
                 if (!UkeyHrSign.EmbedSignature(tempFile, outPutPath, embedHash, p1PdfStr, "", signState[1], certState[1]))
