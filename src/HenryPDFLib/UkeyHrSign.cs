@@ -141,7 +141,8 @@ namespace HenryPDFLib
                             owners.Add(letter);
                         }
                     }
-                    for (int i = text.ToString().IndexOf(keyWords); i >= 0; i = text.ToString().IndexOf(keyWords, i + keyWords.Length))
+                    string pageText = text.ToString();
+                    for (int i = pageText.IndexOf(keyWords); i >= 0; i = pageText.IndexOf(keyWords, i + keyWords.Length))
                     {
                         Letter first = owners[i];
                         Letter last = owners[i + keyWords.Length - 1];

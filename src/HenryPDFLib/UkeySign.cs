@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HenryCALib;
-using iTextSharp.text.pdf;
 
 namespace HenryPDFLib
 {
@@ -17,37 +15,32 @@ namespace HenryPDFLib
         /// </summary>
         public static bool SignPdf(string pdfPath, string outPutPath, string seal_img, int page, float x, float y, int gzType, string keyWords, List<int> pages, ref string errorStr)
         {
-            Func<PdfReader, List<UkeyHrSign.SealPlace>> getPlaces;
-            if (gzType == 1)
-            {
-                getPlaces = reader => UkeyHrSign.GetPagePlaces(reader, seal_img, new List<int>() { page }, x, y);
-            }
-            else if (gzType == 2)
-            {
-                getPlaces = reader => UkeyHrSign.GetPagePlaces(reader, seal_img, pages, x, y);
-            }
-            else if (gzType == 3)
-            {
-                getPlaces = reader => UkeyHrSign.GetQFPlaces(reader, seal_img);
-            }
-            else if (gzType == 4)
-            {
-                getPlaces = reader => UkeyHrSign.GetKeyPlaces(pdfPath, seal_img, keyWords);
-            }
-            else if (gzType == 5)
-            {
-                getPlaces = reader => UkeyHrSign.GetPagePlaces(reader, seal_img, new List<int>() { page }, x, y).Concat(UkeyHrSign.GetQFPlaces(reader, seal_img)).ToList();
-            }
-            else
-            {
-                errorStr = "盖章类型不对！";
-                return false;
-            }
             string tempFile = outPutPath + ".tmp";
             try
             {
                 string embedHash = "";
-                string p1PdfStr = UkeyHrSign.GetPlacesBytesToSign(pdfPath, tempFile, getPlaces, ref embedHash, ref errorStr);
+                string p1PdfStr;
+                if (gzType == 1 || gzType == 2)
+                {
+                    p1PdfStr = UkeyHrSign.GetBytesToSign(pdfPath, tempFile, seal_img, gzType == 1 ? new List<int>() { page } : pages, x, y, ref embedHash, ref errorStr);
+                }
+                else if (gzType == 3)
+                {
+                    p1PdfStr = UkeyHrSign.GetQFBytesToSign(pdfPath, tempFile, seal_img, ref embedHash, ref errorStr);
+                }
+                else if (gzType == 4)
+                {
+                    p1PdfStr = UkeyHrSign.GetKeyBytesToSign(pdfPath, tempFile, seal_img, keyWords, ref embedHash, ref errorStr);
+                }
+                else if (gzType == 5)
+                {
+                    p1PdfStr = UkeyHrSign.GetPlacesBytesToSign(pdfPath, tempFile, reader => UkeyHrSign.GetPagePlaces(reader, seal_img, new List<int>() { page }, x, y).Concat(UkeyHrSign.GetQFPlaces(reader, seal_img)).ToList(), ref embedHash, ref errorStr);
+                }
+                else
+                {
+                    errorStr = "盖章类型不对！";
+                    return false;
+                }
                 if (string.IsNullOrEmpty(p1PdfStr))
                 {
                     return false;
