@@ -152,7 +152,7 @@ namespace BrariVia
                 }
                 string outfileName = Guid.NewGuid().ToString("D").Replace("-", "") + ".pdf";
                 string outPutPath = tempDir + outfileName;
-                string seal_img = tempDir + "gz.gif";
+                string seal_img = tempDir + "gz_" + outfileName.Replace(".pdf", ".gif");
                 SealItemModel sealModel = seallist.seallist.Where(u => u.sealid == cp.sealId).FirstOrDefault();
                 //读取印章数据
                 if (sealModel == null)
@@ -161,11 +161,11 @@ namespace BrariVia
                     return res;
                 }
                 byte[] byteArray = Convert.FromBase64String(sealModel.sealpic);
-                MemoryStream ms = new MemoryStream(byteArray);
-                Bitmap bitmap = new Bitmap(ms);
-                bitmap.Save(seal_img);
-                ms.Close();
-                bitmap.Dispose();
+                using (MemoryStream ms = new MemoryStream(byteArray))
+                using (Bitmap bitmap = new Bitmap(ms))
+                {
+                    bitmap.Save(seal_img);
+                }
                 //盖章坐标
                 float x = cp.x * 3 / 4;
                 float y = cp.y * 3 / 4;
@@ -197,6 +197,7 @@ namespace BrariVia
                 }
                 string errorStr = "";
                 bool gzIsSuccess = UkeySign.SignPdf(pdfPath, outPutPath, seal_img, cp.page, x, y, cp.gzType, cp.keyWords, pages, ref errorStr);
+                File.Delete(seal_img);
                 if (gzIsSuccess)
                 {
                     GetReturn(outfileName, ref res);
@@ -250,7 +251,7 @@ namespace BrariVia
                 }
                 string outfileName = Guid.NewGuid().ToString("D").Replace("-", "") + ".pdf";
                 string outPutPath = tempDir + outfileName;
-                string seal_img = tempDir + "gz.gif";
+                string seal_img = tempDir + "gz_" + outfileName.Replace(".pdf", ".gif");
                 SealItemModel sealModel = seallist.seallist.Where(u => u.sealid == cp.sealId).FirstOrDefault();
                 //读取印章数据
                 if (sealModel == null)
@@ -259,11 +260,11 @@ namespace BrariVia
                     return res;
                 }
                 byte[] byteArray = Convert.FromBase64String(sealModel.sealpic);
-                MemoryStream ms = new MemoryStream(byteArray);
-                Bitmap bitmap = new Bitmap(ms);
-                bitmap.Save(seal_img);
-                ms.Close();
-                bitmap.Dispose();
+                using (MemoryStream ms = new MemoryStream(byteArray))
+                using (Bitmap bitmap = new Bitmap(ms))
+                {
+                    bitmap.Save(seal_img);
+                }
                 //盖章坐标
                 float x = cp.x * 3 / 4;
                 float y = cp.y * 3 / 4;
@@ -295,6 +296,7 @@ namespace BrariVia
                 }
                 string errorStr = "";
                 bool gzIsSuccess = UkeySign.SignPdf(pdfPath, outPutPath, seal_img, cp.page, x, y, cp.gzType, cp.keyWords, pages, ref errorStr);
+                File.Delete(seal_img);
                 if (gzIsSuccess)
                 {
                     GetReturn(outfileName, ref res);
@@ -635,7 +637,7 @@ namespace BrariVia
         /// <returns></returns>
         private static string GetStr(object objparam)
         {
-            return objparam.ToString().Replace("\n", "").Replace(" ", "").Replace("\t", "").Replace("\r", "");
+            return objparam.ToString().Replace("\n", "").Replace("\t", "").Replace("\r", "");
         }
         /// <summary>
         /// 得到上传目录内的文件完整路径，不在目录内时返回null
@@ -749,6 +751,9 @@ namespace BrariVia
         public static ReturnModel SOF_GGZY_QrGZ(object objparam)
         {
             ReturnModel res = new ReturnModel();
+            string seal_img = null;
+            string tempFile = null;
+            string tempSourceFile = null;
             try
             {
                 p1Sign = "";
@@ -767,7 +772,7 @@ namespace BrariVia
                 }
                 string outfileName = Guid.NewGuid().ToString("D").Replace("-", "") + ".pdf";
                 string outPutPath = tempDir + outfileName;
-                string seal_img = tempDir + "gz.gif";
+                seal_img = tempDir + "gz_" + outfileName.Replace(".pdf", ".gif");
                 SealItemModel sealModel = seallist.seallist.Where(u => u.sealid == cp.sealId).FirstOrDefault();
                 //读取印章数据
                 if (sealModel == null)
@@ -776,11 +781,11 @@ namespace BrariVia
                     return res;
                 }
                 byte[] byteArray = Convert.FromBase64String(sealModel.sealpic);
-                MemoryStream ms = new MemoryStream(byteArray);
-                Bitmap bitmap = new Bitmap(ms);
-                bitmap.Save(seal_img);
-                ms.Close();
-                bitmap.Dispose();
+                using (MemoryStream ms = new MemoryStream(byteArray))
+                using (Bitmap bitmap = new Bitmap(ms))
+                {
+                    bitmap.Save(seal_img);
+                }
                 //盖章坐标
                 float x = cp.x * 3 / 4;
                 float y = cp.y * 3 / 4;
@@ -818,8 +823,8 @@ namespace BrariVia
                 //用于验证签名值时候是故一个签名
                 string tempSign = "";
                 //临时存放pdf是De路径
-                string tempFile = tempDir + "tempPdf.pdf";
-                string tempSourceFile = tempDir + "sourceTempPdf.pdf";
+                tempFile = tempDir + "tempPdf_" + outfileName;
+                tempSourceFile = tempDir + "sourceTempPdf_" + outfileName;
                 string embedHash = "";
                 //复制文件
                 File.Copy(pdfPath, tempSourceFile, true);
@@ -890,9 +895,6 @@ namespace BrariVia
                 {
                     res.ErrorMsg = "盖章哈希值获取失败：" + extraInfo;
                 }
-                //删除临时文件
-                File.Delete(tempFile);
-                File.Delete(tempSourceFile);
                 #endregion
             }
             catch (Exception ex)
@@ -900,6 +902,19 @@ namespace BrariVia
                 LogHelper.ShowMsg("SOF_GGZY_QrGZ:{0}", ex.Message);
                 res.ErrorMsg = ex.Message;
                 res.ErrorCode = 500;
+            }
+            finally
+            {
+                //删除临时文件
+                if (tempFile != null)
+                {
+                    File.Delete(tempFile);
+                    File.Delete(tempSourceFile);
+                }
+                if (seal_img != null)
+                {
+                    File.Delete(seal_img);
+                }
             }
             return res;
         }

@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using System.Reflection;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 namespace BrariVia
 {
     public static class SealRoutesHelper
@@ -31,6 +32,10 @@ namespace BrariVia
                     foreach (string str in p)
                     {
                         int index = str.IndexOf("=");
+                        if (index == -1)
+                        {
+                            continue;
+                        }
                         string key = str.Substring(0, index);
                         string value = str.Substring(index + 1);
                         if (!dic.ContainsKey(key))
@@ -41,7 +46,7 @@ namespace BrariVia
                     StringBuilder text = new StringBuilder();
                     if (dic.ContainsKey("part"))
                     {
-                        if (dic.ContainsKey("callback"))
+                        if (dic.ContainsKey("callback") && Regex.IsMatch(dic["callback"], @"^[A-Za-z_$][A-Za-z0-9_$]*(\.[A-Za-z_$][A-Za-z0-9_$]*)*$"))
                         {
                             callBackStr = dic["callback"].ToString();
                         }

@@ -9,8 +9,11 @@ namespace BrariVia
         {
 
             Encoding encoding = Encoding.GetEncoding("UTF-8");
-            HMACSHA1 hmacsha1 = new HMACSHA1(encoding.GetBytes(key));
-            byte[] hashValue = hmacsha1.ComputeHash(encoding.GetBytes(signStr));
+            byte[] hashValue;
+            using (HMACSHA1 hmacsha1 = new HMACSHA1(encoding.GetBytes(key)))
+            {
+                hashValue = hmacsha1.ComputeHash(encoding.GetBytes(signStr));
+            }
             string signature = System.BitConverter.ToString(hashValue).Replace("-", "").ToLower();
             return signature;
         }

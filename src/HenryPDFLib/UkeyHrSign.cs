@@ -121,10 +121,12 @@ namespace HenryPDFLib
         /// </summary>
         internal static List<SealPlace> GetKeyPlaces(string pdfPath, string seal_img, string keyWords)
         {
-            if (string.IsNullOrEmpty(keyWords))
+            if (string.IsNullOrWhiteSpace(keyWords))
             {
                 throw new ArgumentException("关键字为空！");
             }
+            //页面文字不含空白，关键字也按去掉空白后比较
+            keyWords = new string(keyWords.Where(c => !char.IsWhiteSpace(c)).ToArray());
             Image img = ScaleSeal(Image.GetInstance(seal_img));
             List<SealPlace> places = new List<SealPlace>();
             using (UglyToad.PdfPig.PdfDocument document = UglyToad.PdfPig.PdfDocument.Open(pdfPath))

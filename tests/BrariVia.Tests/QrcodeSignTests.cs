@@ -1,5 +1,7 @@
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static BrariVia.Tests.TestHelper;
@@ -40,6 +42,9 @@ namespace BrariVia.Tests
             Assert.Equal(new float[] { 2, 75, 572, 195, 692 }, VerifiedField(output));
             JObject info = JObject.Parse(Result("SOF_GGZY_GetSignatureSealInfo", new { fileName = output, name = "Signature1" }));
             Assert.Equal("手机签章测试用户", (string)info["signer"]);
+            //两次扫码盖章同时进行
+            Task<string>[] stampings = new[] { OpenPdf(1), OpenPdf(1) }.Select(fileName => Task.Run(() => Result("SOF_GGZY_QrGZ", new { fileName, sealId = "1001", uuid = (string)((JObject)Ask("SOF_GGZY_CreateQrcode").Result)["uuid"], gzType = 1, page = 1, x = 100, y = 200 }))).ToArray();
+            Assert.All(stampings, stamping => VerifiedField(stamping.Result));
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace BrariVia.Tests
             string answer = Call("SOF_GGZY_IsExist", null, "jsonp1");
             Assert.StartsWith("jsonp1({", answer);
             Assert.EndsWith("})", answer);
+            Assert.StartsWith("{", Call("SOF_GGZY_IsExist", null, "alert(1)//"));
             ReturnModel unknown = Ask("SOF_GGZY_NoSuchMethod");
             Assert.Equal(0, unknown.Status);
             Assert.False(string.IsNullOrEmpty(unknown.ErrorMsg));
@@ -34,6 +35,8 @@ namespace BrariVia.Tests
             Assert.Equal("%PDF-1.4 test", File.ReadAllText(Uploads + Result("SOF_GGZY_OpenLocalPdf", new { fileName = path })));
             Assert.Equal("%PDF-1.4 test", File.ReadAllText(Uploads + Result("SOF_GGZY_OpenNetWorkPdf", new { fileName = "file://" + path })));
             Assert.Equal("文件不存在！", Ask("SOF_GGZY_OpenLocalPdf", new { fileName = path + ".missing" }).ErrorMsg);
+            File.Copy(path, path + " copy.pdf");
+            Assert.Equal("%PDF-1.4 test", File.ReadAllText(Uploads + Result("SOF_GGZY_OpenLocalPdf", new { fileName = path + " copy.pdf" })));
         }
 
         [Fact]
