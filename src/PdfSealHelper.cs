@@ -448,10 +448,10 @@ namespace BrariVia
                 string s = "";
                 if (pdfInfo != null)
                 {
-                    CertificateX cet = X509Helper.GetCertInfo(pdfInfo.cert);
-                    if (cet != null)
+                    CertificateX certInfo = X509Helper.GetCertInfo(pdfInfo.cert);
+                    if (certInfo != null)
                     {
-                        s = JsonConvert.SerializeObject(cet);
+                        s = JsonConvert.SerializeObject(certInfo);
                     }
                 }
                 GetReturn(s, ref res);
@@ -668,8 +668,8 @@ namespace BrariVia
                 param.type = "06";
                 param.sign = Guid.NewGuid().ToString().Replace("-", "");
                 string method = "/qrcode/create";
-                string p1Pyaram = JsonConvert.SerializeObject(param);
-                var p1Res = GetCreateRes(p1Pyaram, method);
+                string p1Param = JsonConvert.SerializeObject(param);
+                var p1Res = GetCreateRes(p1Param, method);
                 GetReturn(p1Res, ref res);
             }
 
@@ -693,8 +693,8 @@ namespace BrariVia
             {
                 CreateResEntity param = JsonConvert.DeserializeObject<CreateResEntity>(GetStr(objparam));
                 string method = "/qrcode/query";
-                string p1Pyaram = JsonConvert.SerializeObject(param);
-                var p1Res = GetCreateRes(p1Pyaram, method);
+                string p1Param = JsonConvert.SerializeObject(param);
+                var p1Res = GetCreateRes(p1Param, method);
                 if (p1Res.code == "200" && p1Res.data.status == "02")
                 {
                     List<SealsInfoList> listP1 = JsonConvert.DeserializeObject<List<SealsInfoList>>(p1Res.data.sign);
@@ -849,8 +849,8 @@ namespace BrariVia
                     param.type = "07";
                     param.sign = p1PdfStr;
                     string method = "/qrcode/result";
-                    string p1Pyaram = JsonConvert.SerializeObject(param);
-                    var p1Res = GetCreateRes(p1Pyaram, method);
+                    string p1Param = JsonConvert.SerializeObject(param);
+                    var p1Res = GetCreateRes(p1Param, method);
                     if (p1Res.code == "200")
                     {
                         bool gzIsSuccess = false;
@@ -858,8 +858,8 @@ namespace BrariVia
                         for (int i = 0; i < 180; i++)
                         {
                             method = "/qrcode/query";
-                            p1Pyaram = JsonConvert.SerializeObject(param);
-                            p1Res = GetCreateRes(p1Pyaram, method);
+                            p1Param = JsonConvert.SerializeObject(param);
+                            p1Res = GetCreateRes(p1Param, method);
                             if (p1Res.code == "200" && !string.IsNullOrEmpty(p1Res.data.signature) && p1Res.data.signature != tempSign)
                             {
                                 gzIsSuccess = UkeyHrSign.EmbedSignature(tempFile, outPutPath, embedHash, p1PdfStr, sealModel.sealsbase64, p1Res.data.signature, p1Res.data.cert);
@@ -883,8 +883,8 @@ namespace BrariVia
                             #endregion
                         }
                         method = "/qrcode/result";
-                        p1Pyaram = JsonConvert.SerializeObject(param);
-                        p1Res = GetCreateRes(p1Pyaram, method);
+                        p1Param = JsonConvert.SerializeObject(param);
+                        p1Res = GetCreateRes(p1Param, method);
                     }
                     else
                     {
