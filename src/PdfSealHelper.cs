@@ -736,7 +736,7 @@ namespace BrariVia
         public static RetEntity<CreateResEntity> GetCreateRes(string param, string method)
         {
             string RequestUrl = BaseUrl + method;
-            var sign = SignClass.SignHMACSHA1Fomate(param, AppSecret);
+            var sign = SignClass.SignHMACSHA1Format(param, AppSecret);
             string p1Res = HttpWebHelper.GetAppIDReqData(RequestUrl, param, "post", AppKeyId, sign, "");
             RetEntity<CreateResEntity> p1Entity = JsonConvert.DeserializeObject<RetEntity<CreateResEntity>>(p1Res);
             return p1Entity;

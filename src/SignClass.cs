@@ -5,7 +5,7 @@ namespace BrariVia
 {
     public class SignClass
     {
-        public static string SignHMACSHA1Fomate(string signStr, string key)
+        public static string SignHMACSHA1Format(string signStr, string key)
         {
 
             Encoding encoding = Encoding.GetEncoding("UTF-8");

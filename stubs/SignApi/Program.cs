@@ -50,7 +50,7 @@ namespace SignApi
                     string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                     int status = 200;
                     object answer;
-                    if (context.Request.Headers["appKeyId"] != appKeyId || context.Request.Headers["sign"] != SignClass.SignHMACSHA1Fomate(body, appSecret))
+                    if (context.Request.Headers["appKeyId"] != appKeyId || context.Request.Headers["sign"] != SignClass.SignHMACSHA1Format(body, appSecret))
                     {
                         status = 401;
                         answer = new { code = "401", msg = "签名验证失败" };
