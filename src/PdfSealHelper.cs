@@ -738,8 +738,7 @@ namespace BrariVia
             string RequestUrl = BaseUrl + method;
             var sign = SignClass.SignHMACSHA1Format(param, AppSecret);
             string p1Res = HttpWebHelper.GetAppIDReqData(RequestUrl, param, "post", AppKeyId, sign, "");
-            RetEntity<CreateResEntity> p1Entity = JsonConvert.DeserializeObject<RetEntity<CreateResEntity>>(p1Res);
-            return p1Entity;
+            return JsonConvert.DeserializeObject<RetEntity<CreateResEntity>>(p1Res);
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Web;
 using Newtonsoft.Json;
 using System.Reflection;
@@ -28,7 +27,6 @@ namespace BrariVia
                     RequestModel cp = new RequestModel();
                     List<string> p = sRequests[1].Split('&').ToList();
                     Dictionary<string, string> dic = new Dictionary<string, string>();
-                    dic.Clear();
                     foreach (string str in p)
                     {
                         int index = str.IndexOf("=");
@@ -43,15 +41,13 @@ namespace BrariVia
                             dic.Add(key, value);
                         }
                     }
-                    StringBuilder text = new StringBuilder();
                     if (dic.ContainsKey("part"))
                     {
                         if (dic.ContainsKey("callback") && Regex.IsMatch(dic["callback"], @"^[A-Za-z_$][A-Za-z0-9_$]*(\.[A-Za-z_$][A-Za-z0-9_$]*)*$"))
                         {
-                            callBackStr = dic["callback"].ToString();
+                            callBackStr = dic["callback"];
                         }
-                        text.Append(dic["part"].ToString());
-                        string parm = Base64Helper.DecodeBase64("utf-8", text.ToString());
+                        string parm = Base64Helper.DecodeBase64("utf-8", dic["part"]);
                         cp = JsonConvert.DeserializeObject<RequestModel>(parm);
                         LogHelper.ShowMsg("method:{0}", cp.method);
                         Type mytype = typeof(PDFSealHelper);
@@ -63,7 +59,6 @@ namespace BrariVia
                         {
                             res = (ReturnModel)mytype.InvokeMember(cp.method, BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
                         }
-                        text.Clear();
                     }
                 }
             }

@@ -14,8 +14,7 @@ namespace BrariVia
             {
                 hashValue = hmacsha1.ComputeHash(encoding.GetBytes(signStr));
             }
-            string signature = System.BitConverter.ToString(hashValue).Replace("-", "").ToLower();
-            return signature;
+            return System.BitConverter.ToString(hashValue).Replace("-", "").ToLower();
         }
     }
 }
