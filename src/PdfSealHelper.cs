@@ -819,9 +819,9 @@ namespace BrariVia
                     }
                 }
                 #region 盖章PDF数据获取以及签名值结果上传
-                //用于验证签名值时候是故一个签名
+                //用于验证签名值是否同一个签名
                 string tempSign = "";
-                //临时存放pdf是De路径
+                //临时存放pdf的路径
                 tempFile = tempDir + "tempPdf_" + outfileName;
                 tempSourceFile = tempDir + "sourceTempPdf_" + outfileName;
                 string embedHash = "";
